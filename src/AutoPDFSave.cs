@@ -151,6 +151,9 @@ namespace AutoPDFSave
 
 		{
 
+			// Each list upload starts a new batch, so no earlier batch's attachment is added again.
+			_uploadData.Clear();
+
 			//add new files and update existing
 
 			foreach (IUploadItemData item in items)
@@ -299,8 +302,7 @@ namespace AutoPDFSave
 
 			{
 
-				// The table persists across calls, so an attachment is added only if the list does
-				// not already hold it.
+				// An attachment is added only if the list does not already hold it.
 				if (!items.Contains(item))
 
 				{

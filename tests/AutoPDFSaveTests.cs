@@ -49,6 +49,12 @@ namespace AutoPDFSave.Tests
 			}
 			Assert.Equal("scan.pdf", mail.DestinationName);
 			Assert.Equal("False", Field(mail, "--enable--unique-key--"));
+
+			// A later upload holds only its own mails and their attachments.
+			UploadMailData next = Mail("billing@acme.com", "inv|124|Acme", "next.pdf");
+			WrappedList nextList = new WrappedList { next };
+			handler.onBeforeUpload(nextList);
+			Assert.Equal(new[] { next, next.Attachments[0] }, nextList.ToArray());
 		}
 
 		[Fact]
