@@ -323,7 +323,7 @@ namespace AutoPDFSave
 
 		{
 
-			var mail = single.Fields["Subject"] as MetaDataValue;
+			var subject = single.Fields["Subject"] as MetaDataValue;
 
 			// Only attachments queued by the list handler get subject metadata; other attachments
 			// fall through to Continue below.
@@ -333,13 +333,13 @@ namespace AutoPDFSave
 
 				Data data = getDataForItem(single);
 
-				if (null != data && null != mail && !string.IsNullOrEmpty(mail.Value))
+				if (null != data && null != subject && !string.IsNullOrEmpty(subject.Value))
 
 				{
 
 					// Each character of the delimiter string is a separator on its own, so "|;"
 					// splits on either '|' or ';'.
-					string[] parsedSubject = mail.Value.Split(data.SubjectDelimeter.ToCharArray());
+					string[] parsedSubject = subject.Value.Split(data.SubjectDelimeter.ToCharArray());
 
 
 
@@ -531,13 +531,13 @@ namespace AutoPDFSave
 
 
 
-				foreach (string key2 in key.GetSubKeyNames())
+				foreach (string docType in key.GetSubKeyNames())
 
 				{
 
-					if (SubjectFormatPerDoctype.ContainsKey(key2)) continue;
+					if (SubjectFormatPerDoctype.ContainsKey(docType)) continue;
 
-					using (RegistryKey subkey = key.OpenSubKey(key2))
+					using (RegistryKey subkey = key.OpenSubKey(docType))
 
 					{
 
@@ -545,19 +545,19 @@ namespace AutoPDFSave
 
 
 
-						string subject = subkey.GetValue(SubjectFormatRegValueName, SubjectFormatDefaultValue).ToString();
+						string subjectFormat = subkey.GetValue(SubjectFormatRegValueName, SubjectFormatDefaultValue).ToString();
 
 
 
 						// Document types with an empty subject format are not stored, so they use
 						// the account default.
-						if (CultureUtils.NotEmpty(subject))
+						if (CultureUtils.NotEmpty(subjectFormat))
 
 						{
 
-							SubjectFormatPerDoctype.Add(key2, subject);
+							SubjectFormatPerDoctype.Add(docType, subjectFormat);
 
-							Logger.Debug(string.Format("AutoPDFSave. Data for account {0}: added document type {1} with sibject format {2}", key.Name, key2, subject));
+							Logger.Debug(string.Format("AutoPDFSave. Data for account {0}: added document type {1} with sibject format {2}", key.Name, docType, subjectFormat));
 
 						}
 
