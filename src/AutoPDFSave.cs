@@ -278,9 +278,7 @@ namespace AutoPDFSave
 
 					{
 
-						bool isnull = (attachments[0] == null);
-
-						Logger.Debug("AutoPDFSave.onBeforeUpload(list): mail attachment item is " + (isnull ? "null" : "not IUploadAttachmentData"));
+						Logger.Debug("AutoPDFSave.onBeforeUpload(list): mail attachment item is " + (attachments[0] == null ? "null" : "not IUploadAttachmentData"));
 
 					}
 
@@ -374,9 +372,7 @@ namespace AutoPDFSave
 
 
 
-					string message = string.Format("AutoPDFSave.onBeforeUpload(item): attachment {0} found in the upload data table and will be uploaded.", single.DestinationName);
-
-					Logger.Debug(message);
+					Logger.Debug(string.Format("AutoPDFSave.onBeforeUpload(item): attachment {0} found in the upload data table and will be uploaded.", single.DestinationName));
 
 					return UploadAction.Continue;
 
